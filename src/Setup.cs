@@ -240,7 +240,7 @@ namespace NorraRo
             if (string.IsNullOrEmpty(name))
                 return null;
             var root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            var full = Path.GetFullPath(Path.Combine(folder + "\\" + name));
+            var full = Path.GetFullPath(Path.Combine(folder, name));
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? full : null;
         }
         private static string CalculateMD5(string filename)
