@@ -107,7 +107,7 @@ namespace NorraRo
         {
             try
             {
-                ReturnMessageJ response = GetJson("https://cdn.syvenia.example/software/ralvedex-plugin-self/autoupdater.json", null);
+                ReturnMessageJ response = GetJson(Environment.GetEnvironmentVariable("UPDATER_JSON_URL") ?? "https://cdn.syvenia.example/software/ralvedex-plugin-self/autoupdater.json", null);
                 if (response.MessageType == MessageTypeJ.Success)
                 {
                     string Status = (string)response.obj;
