@@ -348,14 +348,14 @@ namespace NorraRo
 
         private async void Instance_EventReceived(object sender, CustomEventArgs e)
         {
-            if (e.Name == "updater_downloading")
+            if (e.Name == "updater_downloading" && update_version != null && update_version.files != null)
             {
                 Console.WriteLine("Files - 1 / " + update_version.files.Count);
                 Console.SetCursorPosition(0, Console.CursorTop - 1);
             }
             else if (e.Name == "timer_tick")
             {
-                if (update_version != null && files.Count < update_version.files.Count)
+                if (update_version != null && update_version.files != null && files.Count < update_version.files.Count)
                 {
                     Console.WriteLine("Files - " + (files.Count + 1) + " / " + update_version.files.Count + " " + Getprogress());
                     Console.SetCursorPosition(0, Console.CursorTop - 1);
