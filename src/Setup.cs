@@ -185,6 +185,7 @@ namespace NorraRo
                             if (!string.IsNullOrEmpty(update_version.startfile) && startPath != null && File.Exists(startPath))
                             {
                                 TriggerEventReceived(eventReceived, "updater_ready", new { startpath = startPath });
+                                UpdatedStarted = true;
                             }
                         }
                     }

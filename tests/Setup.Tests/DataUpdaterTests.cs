@@ -66,7 +66,7 @@ public class DataUpdaterTests : IDisposable
         File.WriteAllText(Path.Combine(served, "files", "run.sh"), "echo started");
         Serve("run.sh", "a.txt", "b.txt", "run.sh");
 
-        await Check();
+        Assert.True(await Check());
 
         Assert.Equal("first file", File.ReadAllText("setup/a.txt"));
         Assert.Equal("second file", File.ReadAllText("setup/b.txt"));
