@@ -87,7 +87,7 @@ namespace NorraRo
 
                         retMsg.obj1 = new { R = response.IsSuccessStatusCode, W = response.StatusCode };
                         retMsg.obj = response.Content.ReadAsStringAsync().Result;
-                        retMsg.MessageType = MessageTypeJ.Success;
+                        retMsg.MessageType = response.IsSuccessStatusCode ? MessageTypeJ.Success : MessageTypeJ.Error;
                     }
                 }
             }
@@ -121,6 +121,7 @@ namespace NorraRo
             }
             catch (Exception es)
             {
+                Console.WriteLine(es.Message);
             }
             return false;
         }
@@ -195,6 +196,7 @@ namespace NorraRo
             }
             catch (Exception err)
             {
+                Console.WriteLine(err.Message);
             }
             return false;
         }
