@@ -358,29 +358,35 @@ namespace NorraRo
             }
             else if (e.Name == "timer_tick")
             {
-                if (update_version != null && update_version.files != null && files.Count < update_version.files.Count)
+                lock (files)
                 {
-                    Console.WriteLine("Files - " + (files.Count + 1) + " / " + update_version.files.Count + " " + Getprogress());
-                    Console.SetCursorPosition(0, Console.CursorTop - 1);
+                    if (update_version != null && update_version.files != null && files.Count < update_version.files.Count)
+                    {
+                        Console.WriteLine("Files - " + (files.Count + 1) + " / " + update_version.files.Count + " " + Getprogress());
+                        Console.SetCursorPosition(0, Console.CursorTop - 1);
+                    }
                 }
             }
             else if (e.Name == "updater_file_downloaded")
             {
-                dynamic data = e.obj;
-                if (data != null)
+                lock (files)
                 {
-                    string file = data.file;
-                    if (!string.IsNullOrEmpty(file))
+                    dynamic data = e.obj;
+                    if (data != null)
                     {
-                        files.Add(file);
-                        if (files.Count < update_version.files.Count)
+                        string file = data.file;
+                        if (!string.IsNullOrEmpty(file))
                         {
-                            Console.WriteLine("Files - " + (files.Count + 1) + " / " + update_version.files.Count);
-                            Console.SetCursorPosition(0, Console.CursorTop - 1);
-                        }
-                        else
-                        {
-                            Console.WriteLine("Files Ready - Starting Setup");
+                            files.Add(file);
+                            if (files.Count < update_version.files.Count)
+                            {
+                                Console.WriteLine("Files - " + (files.Count + 1) + " / " + update_version.files.Count);
+                                Console.SetCursorPosition(0, Console.CursorTop - 1);
+                            }
+                            else
+                            {
+                                Console.WriteLine("Files Ready - Starting Setup");
+                            }
                         }
                     }
                 }
