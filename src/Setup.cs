@@ -351,14 +351,14 @@ namespace NorraRo
 
         private async void Instance_EventReceived(object sender, CustomEventArgs e)
         {
-            if (e.Name == "updater_downloading" && update_version != null && update_version.files != null)
+            lock (files)
             {
-                Console.WriteLine("Files - 1 / " + update_version.files.Count);
-                Console.SetCursorPosition(0, Console.CursorTop - 1);
-            }
-            else if (e.Name == "timer_tick")
-            {
-                lock (files)
+                if (e.Name == "updater_downloading" && update_version != null && update_version.files != null)
+                {
+                    Console.WriteLine("Files - 1 / " + update_version.files.Count);
+                    Console.SetCursorPosition(0, Console.CursorTop - 1);
+                }
+                else if (e.Name == "timer_tick")
                 {
                     if (update_version != null && update_version.files != null && files.Count < update_version.files.Count)
                     {
@@ -366,10 +366,7 @@ namespace NorraRo
                         Console.SetCursorPosition(0, Console.CursorTop - 1);
                     }
                 }
-            }
-            else if (e.Name == "updater_file_downloaded")
-            {
-                lock (files)
+                else if (e.Name == "updater_file_downloaded")
                 {
                     dynamic data = e.obj;
                     if (data != null)
@@ -390,20 +387,20 @@ namespace NorraRo
                         }
                     }
                 }
-            }
-            else if (e.Name == "updater_ready")
-            {
-                Console.WriteLine("Starting Setup..");
-                dynamic data = e.obj;
-                if (data != null)
+                else if (e.Name == "updater_ready")
                 {
-                    string startpath = data.startpath;
-                    if (!string.IsNullOrEmpty(startpath))
+                    Console.WriteLine("Starting Setup..");
+                    dynamic data = e.obj;
+                    if (data != null)
                     {
-                        System.Diagnostics.Process process = new System.Diagnostics.Process();
-                        process.StartInfo = new System.Diagnostics.ProcessStartInfo(startpath) { UseShellExecute = true };
-                        process.Start();
-                        System.Environment.Exit(0);
+                        string startpath = data.startpath;
+                        if (!string.IsNullOrEmpty(startpath))
+                        {
+                            System.Diagnostics.Process process = new System.Diagnostics.Process();
+                            process.StartInfo = new System.Diagnostics.ProcessStartInfo(startpath) { UseShellExecute = true };
+                            process.Start();
+                            System.Environment.Exit(0);
+                        }
                     }
                 }
             }
