@@ -110,13 +110,10 @@ namespace NorraRo
                 ReturnMessageJ response = GetJson(Environment.GetEnvironmentVariable("UPDATER_JSON_URL") ?? "https://cdn.syvenia.example/software/ralvedex-plugin-self/autoupdater.json", null);
                 if (response.MessageType == MessageTypeJ.Success)
                 {
-                    string Status = (string)response.obj;
-                    {
-                        update_version = JsonConvert.DeserializeObject<UpdateJson>(Status);
-                        TriggerEventReceived(eventReceived, "updater_downloading", new { });
+                    update_version = JsonConvert.DeserializeObject<UpdateJson>((string)response.obj);
+                    TriggerEventReceived(eventReceived, "updater_downloading", new { });
 
-                        return await Download();
-                    }
+                    return await Download();
                 }
             }
             catch (Exception es)
