@@ -85,7 +85,7 @@ namespace NorraRo
 
                         var response = client.SendAsync(request).Result;
 
-                        retMsg.obj1 = new { R = response.IsSuccessStatusCode, W = response.StatusCode };
+                        retMsg.obj1 = new { response.IsSuccessStatusCode, response.StatusCode };
                         retMsg.obj = response.Content.ReadAsStringAsync().Result;
                         retMsg.MessageType = response.IsSuccessStatusCode ? MessageTypeJ.Success : MessageTypeJ.Error;
                     }
